@@ -1,0 +1,9 @@
+using System.Runtime.Serialization;
+
+namespace GalbeTra.ClientServer
+{
+  public interface ISendable
+  {
+    void GetObjectData(SerializationInfo info, StreamingContext context);
+  }
+}
