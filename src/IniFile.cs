@@ -217,6 +217,8 @@ namespace GalbeTra
 		{
 			key = key.ToLower();
 			sect = sect.ToLower();
+			if (sect == "")
+				sect = "default";
 			if (!KeyExists(sect, key))
 			{
         if (KeyExists("default", key))
@@ -230,6 +232,8 @@ namespace GalbeTra
 		{
 			Key = Key.ToLower();
 			Section = Section.ToLower();
+			if (Section == "")
+				Section = "default";
 			if (!SectionExists(Section))
 				data[Section] = new Dictionary<string, string>();
 			data[Section][Key] = Value;
@@ -285,10 +289,10 @@ namespace GalbeTra
       {
         if (IsBool("default", kvp.Key))
             table.Add(kvp.Key, GetBool("default", kvp.Key, false));
-        else if (IsFloat("default", kvp.Key))
-            table.Add(kvp.Key, GetFloat("default", kvp.Key));
         else if (IsInteger("default", kvp.Key))
             table.Add(kvp.Key, GetInteger("default", kvp.Key));
+        else if (IsFloat("default", kvp.Key))
+            table.Add(kvp.Key, GetFloat("default", kvp.Key));
         else
             table.Add(kvp.Key, Get("default", kvp.Key));
       }
@@ -302,10 +306,10 @@ namespace GalbeTra
           table.Remove(kvp.Key);
         if (IsBool(section, kvp.Key))
             table.Add(kvp.Key, GetBool(section, kvp.Key, false));
-        else if (IsFloat(section, kvp.Key))
-            table.Add(kvp.Key, GetFloat(section, kvp.Key));
         else if (IsInteger(section, kvp.Key))
             table.Add(kvp.Key, GetInteger(section, kvp.Key));
+        else if (IsFloat(section, kvp.Key))
+            table.Add(kvp.Key, GetFloat(section, kvp.Key));
         else
             table.Add(kvp.Key, Get(section, kvp.Key));
       }

@@ -59,7 +59,7 @@ namespace GalbeTra
       logFilename = filename;
       if (filename.Length > 0)
       {
-        filename = Utils.MigrateFile(filename, "log");
+        logFilename = filename = Utils.MigrateFile(filename, "log");
         try
         {
           logfile = new StreamWriter(filename, false);

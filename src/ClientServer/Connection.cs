@@ -166,6 +166,8 @@ namespace GalbeTra.ClientServer
 
     public void Close()
     {
+      if (sock != null)
+        sock.Close();
       if (conn == null)
         return;
       conn.Close();

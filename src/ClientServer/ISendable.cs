@@ -2,8 +2,8 @@ using System.Runtime.Serialization;
 
 namespace GalbeTra.ClientServer
 {
-  public interface ISendable
+  public interface ISendable : ISerializable
   {
-    void GetObjectData(SerializationInfo info, StreamingContext context);
+    new void GetObjectData(SerializationInfo info, StreamingContext context);
   }
 }
