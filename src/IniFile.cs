@@ -27,7 +27,7 @@ namespace GalbeTra
 			fileLoaded = false;
 			data = new Dictionary<string, Dictionary<string, string>>();
 	    if (defaultValues != null)
-		    data["default"] = defaultValues; 
+		    data["default"] = new Dictionary<string, string>(defaultValues); 
 	    else
 				data["default"] = new Dictionary<string, string>();
 		}
@@ -60,7 +60,7 @@ namespace GalbeTra
 					if (parts.Length == 1)
 						data[section][parts[0].ToLower()] = "";
 					else
-            data[section][parts[0].ToLower()] = parts[1];
+            data[section][parts[0].Trim().ToLower()] = parts[1].Trim();
 				}
 			}
 		}

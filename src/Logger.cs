@@ -15,6 +15,7 @@ namespace GalbeTra
     private Logger() { } // no default constructor;
     private Logger(string filename)
     {
+      inst = this; // registered first, so what setFile logs comes back to this instance
       setFile(filename);
     }
 
@@ -56,6 +57,7 @@ namespace GalbeTra
 
     private void setFile(string filename)
     {
+      off();
       logFilename = filename;
       if (filename.Length > 0)
       {
@@ -134,6 +136,6 @@ namespace GalbeTra
         logfile.Dispose();
     }
 
-    private void off() { logfile = null; }
+    private void off() { if (logfile != null) { logfile.Close(); } logfile = null; }
   }
 }

@@ -34,19 +34,26 @@ public class ConnectionTests
       perClient.SendAndClose(new Response(cmd.Name + " done", values));
     });
 
+    // An argument larger than a socket's receive buffer comes in several reads, both ways.
+    string large = new string('a', 1 << 20);
     Connection client = Connection.NewTcpClientConnection("127.0.0.1", port).Connect();
-    client.Send(new Command("echo", new[] { "a", "b" }));
-    Response answer = (Response)client.Receive();
+    client.Send(new Command("echo", new[] { large, "b" }));
+    Task<ISendable> reply = Task.Run(() => client.Receive());
     await server.WaitAsync(TimeSpan.FromSeconds(5));
+    Response answer = (Response)await reply.WaitAsync(TimeSpan.FromSeconds(5));
     Assert.False(answer.Error);
     Assert.Equal("echo done", answer.Message);
-    Assert.Equal("a", answer.Values["first"]);
+    Assert.Equal(large, answer.Values["first"]);
 
     // The server's SendAndClose ends the connection, so a further Receive fails at once.
     Task next = Task.Run(() => client.Receive());
     Assert.Same(next, await Task.WhenAny(next, Task.Delay(5000)));
     Assert.True(next.IsFaulted);
     client.Close();
+
+    // Closing the listener frees its port.
+    listener.Close();
+    new TcpListener(IPAddress.Loopback, port).Start();
   }
 
   [Fact]

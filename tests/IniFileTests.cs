@@ -19,7 +19,7 @@ public class IniFileTests
   {
     var defaults = new Dictionary<string, string> { { "timeout", "30" }, { "host", "localhost" } };
     IniFile ini = Load("read.ini", defaults,
-      "; a comment", "name=demo", "Ratio=0.5", "debug=yes", "", "[Server]", "port=9090", "debug=0", "flag");
+      "; a comment", "name=demo", "Ratio=0.5", "debug = yes", "", "[Server]", "port=9090", "debug=0", "flag");
 
     Assert.True(ini.FileLoaded);
     Assert.False(File.Exists("read.ini"));

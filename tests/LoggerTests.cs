@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -8,6 +9,16 @@ public class LoggerTests
   [Fact]
   public void WritesToLogAndConsoleAndKeepsItsFileThroughARename()
   {
+    // First use, with an old log in the working directory, moves it into log/.
+    Logger.Off();
+    typeof(Logger).GetField("inst", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+    Directory.CreateDirectory("log");
+    File.Delete(Path.Combine("log", "LibWall.log"));
+    File.WriteAllText("LibWall.log", "old");
+    Logger.WriteLine("start");
+    Assert.Equal(Path.Combine("log", "LibWall.log"), Logger.Filename);
+    Assert.False(File.Exists("LibWall.log"));
+
     TextWriter console = Console.Out;
     var captured = new StringWriter();
     Console.SetOut(captured);

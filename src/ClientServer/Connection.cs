@@ -150,10 +150,7 @@ namespace GalbeTra.ClientServer
           recv = formatter.Deserialize(tcp.GetStream());
           break;
         case ConnType.TCPSOCKET:
-          int sz = sock.ReceiveBufferSize;
-          byte[] bytes = new byte[sz];
-          sock.Receive(bytes, bytes.Length, SocketFlags.None);
-          recv = formatter.Deserialize(new MemoryStream(bytes));
+          recv = formatter.Deserialize(new NetworkStream(sock));
           break;
         default:
           throw new NotImplementedException("Connection Type " + t.ToString() + " not implemented.");
@@ -339,10 +336,7 @@ namespace GalbeTra.ClientServer
     public void Connect() { sock = listen.AcceptSocket(); }
     public Stream GetStream()
     {
-      int sz = sock.ReceiveBufferSize;
-      byte[] bytes = new byte[sz];
-      sock.Receive(bytes, bytes.Length, SocketFlags.None);
-      return new MemoryStream(bytes);
+      return new NetworkStream(sock);
     }
     public Socket GetSocket()
     {
@@ -350,7 +344,7 @@ namespace GalbeTra.ClientServer
         return listen.AcceptSocket();
       return sock;
     }
-    public void Close() { sock.Close(); }
+    public void Close() { if (sock != null) { sock.Close(); } listen.Stop(); }
   }
   class tcpClient : tcpConnection
   {
@@ -371,10 +365,7 @@ namespace GalbeTra.ClientServer
     }
     public Stream GetStream()
     {
-      int sz = sock.ReceiveBufferSize;
-      byte[] bytes = new byte[sz];
-      sock.Receive(bytes, bytes.Length, SocketFlags.None);
-      return new MemoryStream(bytes);
+      return new NetworkStream(sock);
     }
     public Socket GetSocket()
     {
